@@ -300,7 +300,8 @@ namespace Regrove
 
             if (due.Count > 0 || sweeps++ == 0)
                 ZLog.Log(string.Format("Regrove: {0} stumps standing ({1} new, {2} near players), {3} turned into {4}, {5} kept (near a base or path, left alone, or nothing grows there); {6} saplings regrowing; round took {7:0} ms over {8} frames, slowest frame {9:0.00} ms",
-                    seen, stamped, busy, grew, asTree ? "trees" : "saplings", skipped, growing, roundMs, roundFrames, slowestMs));
+                    seen, stamped, busy, grew, asTree ? "trees" : "saplings", skipped, growing,
+                    roundMs + clock.Elapsed.TotalMilliseconds, roundFrames + 1, Math.Max(slowestMs, clock.Elapsed.TotalMilliseconds)));
             due.Clear();
         }
 
