@@ -50,24 +50,19 @@ public readonly record struct ZDOID(long UserID, uint ID);
 
 public readonly record struct Vector2s(int x, int y);
 
-// How many zones around one a search takes in: area, and distantArea for distant objects only.
+// How many zones around one a search takes in. Regrove asks for no distant area, and the
+// stand-in keeps none.
 public readonly struct SimulationDistance
 {
-    public readonly int m_area, m_distantArea;
-    public readonly bool m_forced;
+    public readonly int m_area;
 
-    public SimulationDistance(int area, int distantArea, bool forced = false)
-    {
-        m_area = area;
-        m_distantArea = distantArea;
-        m_forced = forced;
-    }
+    public SimulationDistance(int area, int distantArea, bool forced = false) { m_area = area; }
 }
 
 // One object of the world with its data, stored by the hash of its name.
 public class ZDO
 {
-    public enum ObjectType { Default, Prioritized, Solid, Terrain }
+    public enum ObjectType { Default, Terrain }
 
     public ZDOID m_uid;
     public bool Persistent;
@@ -178,16 +173,11 @@ public class ZDOMan
     // The objects of a zone and the area of zones around it.
     public void FindSectorObjects(Vector2s sector, SimulationDistance distance, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects = null)
     {
-        int reach = Math.Max(distance.m_area, distance.m_distantArea);
-        for (int y = -reach; y <= reach; y++)
-            for (int x = -reach; x <= reach; x++)
+        for (int y = -distance.m_area; y <= distance.m_area; y++)
+            for (int x = -distance.m_area; x <= distance.m_area; x++)
             {
                 List<ZDO> list = Sector(new Vector2s(sector.x + x, sector.y + y), false);
-                if (list == null) continue;
-                bool inner = Math.Abs(x) <= distance.m_area && Math.Abs(y) <= distance.m_area;
-                foreach (ZDO zdo in list)
-                    if (inner) sectorObjects.Add(zdo);
-                    else if (zdo.Distant) (distantSectorObjects ?? sectorObjects).Add(zdo);
+                if (list != null) sectorObjects.AddRange(list);
             }
     }
 
@@ -251,7 +241,7 @@ public class EnvMan : MonoBehaviour
 public class Heightmap
 {
     [Flags]
-    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16 }
+    public enum Biome { None = 0, Meadows = 1, Swamp = 2, BlackForest = 8, Plains = 16 }
 }
 
 // The world's map: the stand-in's is a plain rule that the host gives.
