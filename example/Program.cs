@@ -8,11 +8,7 @@ using BepInEx.Bootstrap;
 using Regrove;
 using UnityEngine;
 
-var netScene = new GameObject("_NetScene");
-netScene.AddComponent<ZNet>().m_isServer = true;
-netScene.AddComponent<ZNetScene>();
-netScene.AddComponent<EnvMan>();
-new WorldGenerator(point => point.z < 2000f ? Heightmap.Biome.Meadows : Heightmap.Biome.Swamp);
+DedicatedServer.Start(point => point.z < 2000f ? Heightmap.Biome.Meadows : Heightmap.Biome.Swamp);
 Chainloader.Start(typeof(Plugin).Assembly);
 
 void Run(float seconds, float frame = 0.1f)

@@ -200,6 +200,20 @@ public static class ZoneSystem
     public static Vector3 GetZonePos(Vector2s zone) => new Vector3(zone.x * 64f, 0f, zone.y * 64f);
 }
 
+// The dedicated server's scene as its host starts it: the network, the prefabs and the environment
+// on the _NetScene object, and the world's map from the host's rule.
+public static class DedicatedServer
+{
+    public static void Start(Func<Vector3, Heightmap.Biome> biomeAt)
+    {
+        var netScene = new GameObject("_NetScene");
+        netScene.AddComponent<ZNet>().m_isServer = true;
+        netScene.AddComponent<ZNetScene>();
+        netScene.AddComponent<EnvMan>();
+        new WorldGenerator(biomeAt);
+    }
+}
+
 // The network: the world's clock, which runs with the frames, and the connected players.
 public class ZNet : MonoBehaviour
 {

@@ -27,11 +27,7 @@ namespace Regrove.Tests
         {
             Console.SetOut(TextWriter.Synchronized(Log));
             Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "regrove-tests-" + Guid.NewGuid());
-            var netScene = new GameObject("_NetScene");
-            netScene.AddComponent<ZNet>().m_isServer = true;
-            netScene.AddComponent<ZNetScene>();
-            netScene.AddComponent<EnvMan>();
-            new WorldGenerator(point => point.z < 2000f ? Heightmap.Biome.Meadows : Heightmap.Biome.Swamp);
+            DedicatedServer.Start(point => point.z < 2000f ? Heightmap.Biome.Meadows : Heightmap.Biome.Swamp);
             Chainloader.Start(typeof(Plugin).Assembly);
             Run(1f);
         }
