@@ -52,7 +52,7 @@ namespace BepInEx
         {
             BepInPlugin meta = GetType().GetCustomAttribute<BepInPlugin>();
             Logger = new ManualLogSource(meta.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"));
         }
     }
 }
@@ -67,19 +67,14 @@ namespace BepInEx.Bootstrap
         // becomes a component of the manager object, which the engine wakes and then runs each frame.
         public static void Start(params Assembly[] assemblies)
         {
-            List<Type> found = assemblies.SelectMany(a => a.GetTypes())
-                .Where(t => t.IsSubclassOf(typeof(BaseUnityPlugin)) && t.GetCustomAttribute<BepInPlugin>() != null).ToList();
-            foreach (Type type in found)
-            {
-                BepInPlugin meta = type.GetCustomAttribute<BepInPlugin>();
-                PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta };
-            }
+            var found = assemblies.SelectMany(a => a.GetTypes()).Where(t => t.IsSubclassOf(typeof(BaseUnityPlugin)))
+                .Select(t => (type: t, meta: t.GetCustomAttribute<BepInPlugin>())).Where(p => p.meta != null).ToList();
+            foreach (var (_, meta) in found) PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta };
             var manager = new GameObject("BepInEx_Manager");
-            foreach (Type type in found)
+            foreach (var (type, meta) in found)
             {
-                PluginInfo info = PluginInfos[type.GetCustomAttribute<BepInPlugin>().GUID];
-                Console.WriteLine($"[Info   :   BepInEx] Loading [{info.Metadata.Name} {info.Metadata.Version}]");
-                info.Instance = (BaseUnityPlugin)manager.AddComponent(type);
+                Console.WriteLine($"[Info   :   BepInEx] Loading [{meta.Name} {meta.Version}]");
+                PluginInfos[meta.GUID].Instance = (BaseUnityPlugin)manager.AddComponent(type);
             }
         }
     }
@@ -113,13 +108,13 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        // The file is read now and written as entries are bound.
+        public ConfigFile(string configPath)
         {
             ConfigFilePath = configPath;
             m_ini.Parser.Configuration.CommentString = "#";
             Directory.CreateDirectory(Path.GetDirectoryName(configPath));
             Reload();
-            if (saveOnInit) Save();
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
