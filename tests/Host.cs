@@ -32,7 +32,8 @@ namespace Regrove.Tests
             Run(1f);
         }
 
-        public static string ConfigText => File.ReadAllText(Path.Combine(Paths.ConfigPath, Plugin.GUID + ".cfg"));
+        public static string ConfigPath => Path.Combine(Paths.ConfigPath, Plugin.GUID + ".cfg");
+        public static string ConfigText => File.ReadAllText(ConfigPath);
 
         public static void Run(float seconds, float frame = 0.1f)
         {

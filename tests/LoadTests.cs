@@ -39,7 +39,7 @@ namespace Regrove.Tests
             Thread.Sleep(100);
             Run(2f);
             int reloads = Plugin.Reloads;
-            string path = Path.Combine(Paths.ConfigPath, Plugin.GUID + ".cfg"), original = ConfigText;
+            string path = ConfigPath, original = ConfigText;
             int beech = "Beech1".GetStableHashCode();
             Assert.False(Trees.Excluded(beech));
             try
