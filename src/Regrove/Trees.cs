@@ -54,7 +54,7 @@ namespace Regrove
                 return;
 
             Dictionary<int, int> grownFrom = new Dictionary<int, int>();
-            Dictionary<int, GameObject> logBefore = new Dictionary<int, GameObject>();
+            Dictionary<int, GameObject> logOf = new Dictionary<int, GameObject>();
 
             foreach (GameObject prefab in scene.m_prefabs)
             {
@@ -73,7 +73,7 @@ namespace Regrove
                     StumpOf[hash] = stump;
 
                     // The log the tree falls as, followed down later.
-                    if (tree.m_logPrefab != null) logBefore[hash] = tree.m_logPrefab;
+                    if (tree.m_logPrefab != null) logOf[hash] = tree.m_logPrefab;
 
                     DropOnDestroyed drops = tree.m_stubPrefab.GetComponent<DropOnDestroyed>();
                     if (drops != null) StumpDrops[stump] = drops.m_dropWhenDestroyed;
@@ -102,24 +102,24 @@ namespace Regrove
                     }
             }
 
-            foreach (int stump in StumpOf.Keys)
+            foreach (int tree in StumpOf.Keys)
             {
                 int sapling;
-                if (grownFrom.TryGetValue(stump, out sapling) || Family(Name(stump), grownFrom, out sapling))
+                if (grownFrom.TryGetValue(tree, out sapling) || Family(Name(tree), grownFrom, out sapling))
                 {
-                    SaplingOf[stump] = sapling;
+                    SaplingOf[tree] = sapling;
                     Saplings.Add(sapling);
                 }
             }
 
             // The special wood of each tree's stump: the first log down the chain of
             // logs the tree breaks into that drops one.
-            foreach (KeyValuePair<int, GameObject> before in logBefore)
+            foreach (KeyValuePair<int, GameObject> pair in logOf)
             {
-                int stump = StumpOf[before.Key];
+                int stump = StumpOf[pair.Key];
                 if (SpecialWood.ContainsKey(stump)) continue;
 
-                for (GameObject step = before.Value; step != null;)
+                for (GameObject step = pair.Value; step != null;)
                 {
                     int special;
                     if (SpecialWood.TryGetValue(StringExtensionMethods.GetStableHashCode(step.name), out special))
