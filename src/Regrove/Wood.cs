@@ -58,22 +58,22 @@ namespace Regrove
 
             for (int i = watches.Count - 1; i >= 0; --i)
             {
-                Watch h = watches[i];
+                Watch w = watches[i];
 
-                Find(h.pos);
+                Find(w.pos);
                 foreach (ZDO zdo in near)
                 {
-                    if (zdo.GetPrefab() != Trees.Wood || h.before.Contains(zdo.m_uid)) continue;
-                    if (Utils.DistanceXZ(zdo.GetPosition(), h.pos) > h.radius) continue;
+                    if (zdo.GetPrefab() != Trees.Wood || w.before.Contains(zdo.m_uid)) continue;
+                    if (Utils.DistanceXZ(zdo.GetPosition(), w.pos) > w.radius) continue;
 
                     int stack = Stack(zdo);
                     Vector3 pos = zdo.GetPosition();
 
                     Stumps.Remove(zdo);
-                    Drop(h.special, stack, pos);
+                    Drop(w.special, stack, pos);
                 }
 
-                if (Time.time > h.until)
+                if (Time.time > w.until)
                     watches.RemoveAt(i);
             }
         }
