@@ -436,7 +436,7 @@ namespace Regrove
                 return false;
 
             zdo.Set(ZDOVars.s_plantTime, ZNet.instance.GetTime().Ticks);
-            zdo.Set(ZDOVars.s_seed, (int)((long)zdo.m_uid.ID + zdo.m_uid.UserID));
+            zdo.Set(ZDOVars.s_seed, (int)(zdo.m_uid.ID + zdo.m_uid.UserID));
             zdo.Set(PlantedHash, true);
 
             // The plant's requirements are relaxed and its grow time scaled through
